@@ -269,3 +269,9 @@ internal sealed class WorkspaceTextScale
         element.SetCurrentValue(property, target);
     }
 }
+
+/// <summary>
+/// Per-section factors of a guide workspace. A record, so an equal size compares equal and
+/// <c>SetSection</c> skips the tree walk.
+/// </summary>
+internal sealed record WorkspaceSectionSize(double Text, double Icons, double Screenshots, double Video, double Tooltips);
