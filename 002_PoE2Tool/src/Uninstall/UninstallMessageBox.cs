@@ -38,8 +38,7 @@ internal static class UninstallMessageBox
             ForeColor = Color.FromArgb(244, 238, 228),
             Font = new Font("Segoe UI", 9.75f),
             Padding = new Padding(24),
-            ShowInTaskbar = false,
-            DialogResult = buttons == MessageBoxButtons.YesNo ? DialogResult.No : DialogResult.OK
+            ShowInTaskbar = false
         };
         var heading = new Label { Text = title, Dock = DockStyle.Top, Height = 48, Font = new Font("Georgia", 16f), ForeColor = Color.FromArgb(240, 210, 138), TextAlign = ContentAlignment.MiddleLeft };
         // Sends WM_NCLBUTTONDOWN with HTCAPTION so dragging the heading moves the borderless
@@ -47,6 +46,9 @@ internal static class UninstallMessageBox
         heading.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(form.Handle, 0xA1, 0x2, IntPtr.Zero); } };
         var close = new Button { Text = "×", Size = new Size(30, 28), Location = new Point(498, 8), FlatStyle = FlatStyle.Flat, BackColor = form.BackColor, ForeColor = Color.FromArgb(240, 210, 138), TabStop = false, DialogResult = buttons == MessageBoxButtons.YesNo ? DialogResult.No : DialogResult.OK };
         close.FlatAppearance.BorderSize = 0;
+        // ShowDialog resets DialogResult, so Alt+F4 would yield Cancel; closing maps it to the ×
+        // button's result.
+        form.FormClosing += (_, _) => { if (form.DialogResult == DialogResult.Cancel) form.DialogResult = close.DialogResult; };
         form.Controls.Add(close);
         // The scrollbar appears only for messages over 350 characters or with more than 7 line
         // breaks.

@@ -115,6 +115,73 @@ public sealed class ClassicShell : IDisposable
         ? Math.Max(0, shell.ColumnDefinitions[0].ActualWidth - RailWidth)
         : 0;
 
+    /// <summary>
+    /// The host's <paramref name="shell"/> has at least two columns and holds
+    /// <paramref name="sidebar"/> and <paramref name="railGrip"/>; <paramref name="results"/> sits
+    /// in a grid, <paramref name="groups"/> maps each navigation entry to its category and
+    /// <paramref name="categoryLabels"/> names at most five categories: tools, quick, guides,
+    /// favorites, all searches. The window names SearchBox, MainContentBorder, TopBar and
+    /// MinimizeButton and provides the resources ClassicRailButton, LegacyRailButton,
+    /// MainNavButton, ClassicTopNavigationContent, ClassicUtilityContentTemplate,
+    /// PremiumLegacyTemplate, ClassicRegexPresetMenuTemplate, ClassicSearchCardTemplate,
+    /// WorkspaceSearchResultItemStyle, ClassicSearchItemsPanel and ClassicResultsTemplate.
+    /// The other named buttons, the logo and the toolbar are optional.
+    /// </summary>
+    public ClassicShell(Window window, Grid shell, Border sidebar, Thumb railGrip, Border workspace,
+        StackPanel navigation, IReadOnlyDictionary<UIElement, int> groups, ScrollViewer scroller,
+        Grid search, ListView results, IReadOnlyDictionary<TextBlock, string> headingLabels,
+        IReadOnlyList<string> categoryLabels)
+    {
+        this.window = window; this.shell = shell; this.sidebar = sidebar; this.railGrip = railGrip;
+        this.workspace = workspace; this.navigation = navigation; this.scroller = scroller;
+        this.search = search; this.results = results; this.headingLabels = new(headingLabels);
+        this.groups = new(groups); entries = [.. groups.Keys];
+        // Leave returns the results to the grid that holds them now.
+        resultsParent = (Grid)results.Parent;
+        resultsHost = new() { RowDefinitions = { new() { Height = GridLength.Auto }, new() } };
+        slide = new(); contentScale = new(); contentShift = new();
+        rail = new(); utilities = new(); railLogoHost = new();
+        railScroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = new StackPanel { Children = { rail, utilities } } };
+        Grid.SetRow(railScroll, 1);
+        // Column 0 is the rail, sized by UpdateBrandRail; Enter puts the drawer in column 1.
+        railHost = new() { ColumnDefinitions = { new(), new() },
+            RowDefinitions = { new() { Height = GridLength.Auto }, new() },
+            Children = { railLogoHost, railScroll } };
+        categories = [];
+        for (int i = 0; i < categoryLabels.Count; i++)
+        {
+            int index = i;
+            // UpdateNavigationIcons fills the image and shows the label outside Classic.
+            var label = new TextBlock { Text = categoryLabels[i], FontSize = 9,
+                HorizontalAlignment = HorizontalAlignment.Center };
+            var category = new Button { ToolTip = categoryLabels[i],
+                Content = new StackPanel { Children = { new Image { Width = 34, Height = 34 }, label } } };
+            category.Click += (_, _) => SelectCategory(index);
+            categories.Add(category);
+            rail.Children.Add(category);
+        }
+        var box = (TextBox)window.FindName("SearchBox")!;
+        searchHint = new() { Text = "Search", IsHitTestVisible = false, Opacity = .6,
+            Margin = new(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        clearSearch = new() { Content = "\uE711", FontFamily = new("Segoe MDL2 Assets"),
+            ToolTip = "Clear search", Background = Brushes.Transparent, BorderThickness = new(0),
+            HorizontalAlignment = HorizontalAlignment.Right, Margin = new(0, 0, 6, 0),
+            VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+        // Both overlay the search box and follow its text colour.
+        foreach (var overlay in new FrameworkElement[] { searchHint, clearSearch })
+        {
+            Grid.SetColumn(overlay, Grid.GetColumn(box));
+            overlay.SetBinding(Control.ForegroundProperty,
+                new Binding(nameof(box.Foreground)) { Source = box });
+        }
+        clearSearch.Click += (_, _) => { box.Clear(); box.Focus(); };
+        ApplicationThemeService.Changed += OnThemeChanged;
+        ApplicationThemeService.ArtworkChanged += UpdateNavigationIcons;
+        box.TextChanged += OnSearchChanged;
+        OnThemeChanged(ApplicationThemeService.Current);
+    }
+
     public void SelectCategory(int index)
     {
         if (!railAttached || index < 0 || index >= categories.Count) return;

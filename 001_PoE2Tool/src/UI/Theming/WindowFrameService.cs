@@ -80,6 +80,7 @@ public static partial class WindowFrameService
         }
 
         initialized = true;
+        Current = Load();
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) =>
         {
             if (sender is Window window)
