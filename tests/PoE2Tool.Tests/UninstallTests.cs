@@ -1,5 +1,7 @@
+extern alias uninstall;
+
 using System.Text.Json;
-using PoE2Tool.Uninstall;
+using uninstall::PoE2Tool.Uninstall;
 
 namespace PoE2Tool.Tests;
 

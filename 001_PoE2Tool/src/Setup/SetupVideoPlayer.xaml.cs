@@ -30,6 +30,8 @@ public partial class SetupVideoPlayer : global::System.Windows.Controls.UserCont
     /// </summary>
     private TimeSpan? _requestedPosition;
     private DateTime _requestedPositionExpiresUtc;
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(250) };
+    private readonly DispatcherTimer _controlsAutoHideTimer = new() { Interval = TimeSpan.FromSeconds(3) };
     /// <summary>
     /// Exit state of a fullscreen session, read back by the host after the dialog closes.
     /// </summary>
@@ -37,6 +39,13 @@ public partial class SetupVideoPlayer : global::System.Windows.Controls.UserCont
     public bool WasPlayingOnClose { get; private set; }
     public bool IsMutedOnClose { get; private set; }
     public double VolumeOnClose { get; private set; }
+    public SetupVideoPlayer() {
+        _initialPosition = TimeSpan.Zero;
+        _initiallyPlaying = true;
+        InitializeComponent();
+        _timer.Tick += Timer_Tick;
+        _controlsAutoHideTimer.Tick += ControlsAutoHideTimer_Tick;
+    }
     /// <summary>
     /// Play starts right away; MediaOpened then applies the initial position and play or pause
     /// state.
@@ -255,10 +264,11 @@ public partial class SetupVideoPlayer : global::System.Windows.Controls.UserCont
         // is then copied back.
         VideoPlayer.Pause();
         fullscreen.ShowDialog();
-        _isMuted = fullscreen.IsMutedOnClose;
         _volume = fullscreen.VolumeOnClose;
         _isPlaying = fullscreen.WasPlayingOnClose;
+        // Mute is copied after the slider moves, since a slider change above zero unmutes.
         VolumeSlider.Value = _volume;
+        _isMuted = fullscreen.IsMutedOnClose;
         VideoPlayer.Volume = _isMuted ? 0 : _volume;
         VideoPlayer.Position = fullscreen.FinalPosition;
         if (_isPlaying) VideoPlayer.Play();

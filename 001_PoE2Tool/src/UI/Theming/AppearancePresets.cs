@@ -317,7 +317,7 @@ public static class AppearancePresets
         // When MultiTool icons are active and no preview is running, the artwork card is used
         // instead. Its brand metal is on unless the current preset is plain MultiTool.
         if (previewStyle is null && UseMultiToolIcons)
-            return MultiToolArtwork.Card(title, brandMetal: previewStyle is null
+            return MultiToolArtwork.Card(title, branded: previewStyle is null
                 ? Current != AppearancePreset.MultiTool
                 : PresetAt(previewStyle.Value) == AppearancePreset.MultiToolBrand);
         var colors = previewStyle is null ? Palette : PreviewPalette(previewStyle.Value);
@@ -397,7 +397,7 @@ public static class AppearancePresets
     public static UIElement Card(string title, ImageSource? preferredIcon = null, int? previewStyle = null, bool medallions = false, string? identity = null)
     {
         if (previewStyle is null && UseMultiToolIcons)
-            return MultiToolArtwork.Card(title, identity, brandMetal: previewStyle is null
+            return MultiToolArtwork.Card(title, identity, branded: previewStyle is null
                 ? Current != AppearancePreset.MultiTool
                 : PresetAt(previewStyle.Value) == AppearancePreset.MultiToolBrand);
         var colors = previewStyle is null ? Palette : PreviewPalette(previewStyle.Value);

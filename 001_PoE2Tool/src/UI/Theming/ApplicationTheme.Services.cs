@@ -88,7 +88,7 @@ public static partial class ApplicationThemeService
                 object? replacement = value.Role == "Canvas" ? SiteSurface.Canvas : value.Original switch
                 {
                     SolidColorBrush brush => FrozenBrush(MapColor(brush.Color, value.Role)),
-                    GradientBrush gradient => FrozenBrush(AppearancePresets.IsClean ? AppearancePresets.Palette.Surface with { A = gradient.GradientStops.Max(stop => stop.Color.A) }
+                    GradientBrush gradient => FrozenBrush(AppearancePresets.IsClean ? AppearancePresets.Palette.surface with { A = gradient.GradientStops.Max(stop => stop.Color.A) }
                         : System.Windows.Media.Color.FromArgb(gradient.GradientStops.Max(stop => stop.Color.A), 17, 16, 14)),
                     _ => null
                 };

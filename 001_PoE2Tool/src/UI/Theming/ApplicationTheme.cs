@@ -6,5 +6,7 @@ namespace PoE2Tool.UI.Theming;
 public enum ApplicationTheme
 {
     Legacy,
-    Classic
+    Classic,
+    Modern,
+    MultiToolDark
 }

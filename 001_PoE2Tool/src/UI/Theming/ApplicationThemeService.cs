@@ -44,6 +44,23 @@ public static partial class ApplicationThemeService
     /// by the restore itself.
     /// </summary>
     private static bool restoring;
+    private static readonly System.ComponentModel.DependencyPropertyDescriptor ImageSourceDescriptor =
+        System.ComponentModel.DependencyPropertyDescriptor.FromProperty(Image.SourceProperty, typeof(Image));
+
+    public static readonly DependencyProperty IsPrimaryProperty =
+        DependencyProperty.RegisterAttached("IsPrimary", typeof(bool), typeof(ApplicationThemeService), new PropertyMetadata(false));
+    public static readonly DependencyProperty IsSaveActionProperty =
+        DependencyProperty.RegisterAttached("IsSaveAction", typeof(bool), typeof(ApplicationThemeService), new PropertyMetadata(false));
+    public static readonly DependencyProperty ChromeGlyphProperty =
+        DependencyProperty.RegisterAttached("ChromeGlyph", typeof(string), typeof(ApplicationThemeService), new PropertyMetadata(""));
+    /// <summary>
+    /// Not inherited: callers mark each element to keep, and a marked surface still lets its
+    /// children be themed.
+    /// </summary>
+    public static readonly DependencyProperty PreserveAppearanceProperty =
+        DependencyProperty.RegisterAttached("PreserveAppearance", typeof(bool), typeof(ApplicationThemeService), new PropertyMetadata(false, PreserveAppearanceChanged));
+    public static readonly DependencyProperty UseBodyTypographyProperty =
+        DependencyProperty.RegisterAttached("UseBodyTypography", typeof(bool), typeof(ApplicationThemeService), new PropertyMetadata(false));
 
     public static bool GetIsPrimary(DependencyObject element) => (bool)element.GetValue(IsPrimaryProperty);
     public static void SetIsPrimary(DependencyObject element, bool value) => element.SetValue(IsPrimaryProperty, value);
@@ -196,6 +213,42 @@ public static partial class ApplicationThemeService
         ClassicMotion.Hook(element);
     }
 
+    /// <summary>
+    /// Gives one element the Classic look: mapped brushes, the action template for stock buttons,
+    /// the site typeface and replacement artwork. Every write goes through OverrideValue so Restore
+    /// can undo it; callers apply it only under Classic.
+    /// </summary>
+    private static void ApplyElement(FrameworkElement element)
+    {
+        if (GetPreserveAppearance(element)) return;
+        switch (element)
+        {
+            case Panel: ThemeBrush(element, Panel.BackgroundProperty, "Background"); break;
+            case Border: ThemeBrush(element, Border.BackgroundProperty, "Background"); ThemeBrush(element, Border.BorderBrushProperty, "Border"); break;
+            case Control:
+                ThemeBrush(element, Control.BackgroundProperty, "Background"); ThemeBrush(element, Control.BorderBrushProperty, "Border");
+                ThemeBrush(element, Control.ForegroundProperty, "Foreground"); break;
+            case TextBlock: ThemeBrush(element, TextBlock.ForegroundProperty, "Foreground"); break;
+            case System.Windows.Shapes.Shape: ThemeBrush(element, System.Windows.Shapes.Shape.FillProperty, "Fill"); ThemeBrush(element, System.Windows.Shapes.Shape.StrokeProperty, "Stroke"); break;
+        }
+        // Only buttons still wearing the system template are replaced; templates set in code,
+        // styles or a parent template belong to their owners.
+        if (element is Button button && DependencyPropertyHelper.GetValueSource(button, Control.TemplateProperty).BaseValueSource is BaseValueSource.Default or BaseValueSource.DefaultStyle)
+            ApplyTemplate(button, "ClassicActionTemplate");
+        // Icon fonts keep their family, or their glyphs would turn into letters.
+        var fontProperty = System.Windows.Documents.TextElement.FontFamilyProperty;
+        if (element is TextBlock or Control && !IsSymbolFont((FontFamily)element.GetValue(fontProperty)))
+            OverrideValue(element, fontProperty, GetUseBodyTypography(element) || AppearancePresets.IsClean ? SiteBodyFont : SiteHeadingFont);
+        // Later Source changes are caught too, so illustrations set after load are replaced as well.
+        if (element is Image image && States.GetOrCreateValue(image) is { SourceWatching: false } state)
+        {
+            ImageSourceDescriptor.AddValueChanged(image, ImageSourceChanged);
+            image.Unloaded += ImageUnloaded;
+            state.SourceWatching = true;
+        }
+        ApplyArtwork(element);
+    }
+
     private static void ImageSourceChanged(object? sender, EventArgs args)
     {
         // Fires for every Source change, including ones made by this service; the restoring flag
@@ -316,7 +369,7 @@ public static partial class ApplicationThemeService
         }
         else if (element.GetValue(property) is GradientBrush gradient && gradient.GradientStops.Count > 0 && gradient.GradientStops.All(stop => IsChrome(stop.Color))
             && gradient.GradientStops.Max(stop => stop.Color.A) - gradient.GradientStops.Min(stop => stop.Color.A) <= 16)
-        { byte alpha = gradient.GradientStops.Max(stop => stop.Color.A); Color replacement = AppearancePresets.IsClean ? AppearancePresets.Palette.Surface with { A = alpha } : Color.FromArgb(alpha, 17, 16, 14); OverrideValue(element, property, FrozenBrush(replacement), role: role); }
+        { byte alpha = gradient.GradientStops.Max(stop => stop.Color.A); Color replacement = AppearancePresets.IsClean ? AppearancePresets.Palette.surface with { A = alpha } : Color.FromArgb(alpha, 17, 16, 14); OverrideValue(element, property, FrozenBrush(replacement), role: role); }
     }
 
     private static void ApplyTemplate(Control control, string key)
@@ -411,10 +464,10 @@ public static partial class ApplicationThemeService
             if (role == "Background")
             {
                 var palette = AppearancePresets.Palette;
-                // Example: (30,30,30) gives level 30, which selects palette.Surface; the original
+                // Example: (30,30,30) gives level 30, which selects palette.surface; the original
                 // alpha is kept.
                 int level = (c.R + c.G + c.B) / 3;
-                Color surface = level < 18 ? palette.Deep : level < 65 ? palette.Surface : palette.Raised;
+                Color surface = level < 18 ? palette.baseColor : level < 65 ? palette.surface : palette.border;
                 return Color.FromArgb(c.A, surface.R, surface.G, surface.B);
             }
             if (role is "Foreground" or "Stroke" or "Fill")

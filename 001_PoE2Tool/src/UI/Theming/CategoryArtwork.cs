@@ -63,8 +63,8 @@ public static class CategoryArtwork
         if (!useArtwork && AppearancePresets.IsClean && !AppearancePresets.IsBrandedMultiTool)
         {
             return new LinearGradientBrush(
-                AppearancePresets.Palette.Shell,
-                AppearancePresets.Palette.Panel,
+                AppearancePresets.Palette.baseColor,
+                AppearancePresets.Palette.surface,
                 20);
         }
 

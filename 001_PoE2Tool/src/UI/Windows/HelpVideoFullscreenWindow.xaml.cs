@@ -35,12 +35,31 @@ namespace PoE2Tool.UI.Windows
         /// position is shown again.
         /// </summary>
         private DateTime _requestedPositionExpiresUtc;
+        private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(250) };
+        private readonly DispatcherTimer _controlsAutoHideTimer = new() { Interval = TimeSpan.FromSeconds(3) };
 
         public bool PlaybackFailed { get; private set; }
         public TimeSpan FinalPosition { get; private set; }
         public bool WasPlayingOnClose { get; private set; }
         public bool IsMutedOnClose { get; private set; }
         public double VolumeOnClose { get; private set; }
+
+        public HelpVideoFullscreenWindow(Uri source, TimeSpan initialPosition, bool initiallyPlaying, bool isMuted, double volume)
+        {
+            _source = source;
+            _initialPosition = initialPosition;
+            _initiallyPlaying = initiallyPlaying;
+            _isMuted = isMuted;
+            _volume = volume;
+            InitializeComponent();
+            _timer.Tick += Timer_Tick;
+            _controlsAutoHideTimer.Tick += ControlsAutoHideTimer_Tick;
+            // Set before load, so this slider change leaves the passed mute state alone.
+            VolumeSlider.Value = volume;
+            UpdateMuteUi();
+            Loaded += Window_Loaded;
+            Closing += Window_Closing;
+        }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
