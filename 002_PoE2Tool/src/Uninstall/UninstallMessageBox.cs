@@ -43,7 +43,7 @@ internal static class UninstallMessageBox
         var heading = new Label { Text = title, Dock = DockStyle.Top, Height = 48, Font = new Font("Georgia", 16f), ForeColor = Color.FromArgb(240, 210, 138), TextAlign = ContentAlignment.MiddleLeft };
         // Sends WM_NCLBUTTONDOWN with HTCAPTION so dragging the heading moves the borderless
         // window.
-        heading.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(form.Handle, 0xA1, 0x2, IntPtr.Zero); } };
+        heading.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(form.Handle, 0xA1, (IntPtr)0x2, IntPtr.Zero); } };
         var close = new Button { Text = "×", Size = new Size(30, 28), Location = new Point(498, 8), FlatStyle = FlatStyle.Flat, BackColor = form.BackColor, ForeColor = Color.FromArgb(240, 210, 138), TabStop = false, DialogResult = buttons == MessageBoxButtons.YesNo ? DialogResult.No : DialogResult.OK };
         close.FlatAppearance.BorderSize = 0;
         // ShowDialog resets DialogResult, so Alt+F4 would yield Cancel; closing maps it to the ×
