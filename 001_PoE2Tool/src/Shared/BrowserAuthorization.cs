@@ -112,6 +112,7 @@ internal static class DiscordDesktopAuth
       catch (TimeoutException) { pipe.Dispose(); }
       catch (IOException) { pipe.Dispose(); }
       catch (UnauthorizedAccessException) { pipe.Dispose(); }
+      catch (OperationCanceledException) { pipe.Dispose(); throw; }
     }
     throw new IOException("Discord desktop is not running or its local connection is unavailable.");
   }
@@ -198,7 +199,7 @@ internal static class DiscordDesktopAuth
     // The protocol launch below is skipped when a Discord window can already be focused.
     if (TryFocusDiscord()) return;
     // Invoke Discord's registered protocol to start or surface it; the launch does not prove foreground ownership.
-    try { Process.Start(new ProcessStartInfo("discord://-/channels/@me") { UseShellExecute = true }); }
+    try { Process.Start(new ProcessStartInfo("discord://-/channels/@me") { UseShellExecute = true })?.Dispose(); }
     catch (System.ComponentModel.Win32Exception) { }
     // Polls for up to about 1 second (8 × 120 ms) and gives up without throwing; focus is best
     // effort.

@@ -16,10 +16,9 @@ public sealed class PoeMessageBoxWindow : Window
     private bool _isModal;
     public void EmphasizeWarning(){if(_messageText==null)return;_messageText.Foreground=Brush("#FFFF746C");_messageText.FontWeight=FontWeights.SemiBold;_messageText.FontSize=15;ApplicationThemeService.SetPreserveAppearance(_messageText,true);}
     public CheckBox AddOption(string label){var option=new CheckBox{Content=label};OverlayControls.CheckBoxTemplate(option);
-        // Inserting at index 2 pushes the button row down, so the action footer must move to row 3
-        // and the new option takes row 2; calling this twice inserts again at 2, placing the newer
-        // option above the earlier one while the footer stays at row 3.
-        _messageGrid.RowDefinitions.Insert(2,new RowDefinition{Height=GridLength.Auto});Grid.SetRow(_actionFooter,3);Grid.SetRow(option,2);_messageGrid.Children.Add(option);
+        // The new option takes the footer's row and the footer moves down to the new last row, so
+        // each further option sits below the earlier ones.
+        var row=_messageGrid.RowDefinitions.Count-1;_messageGrid.RowDefinitions.Insert(row,new RowDefinition{Height=GridLength.Auto});Grid.SetRow(_actionFooter,row+1);Grid.SetRow(option,row);_messageGrid.Children.Add(option);
         // The message row switches from star to Auto so the window can shrink to content once
         // SizeToContent is set below.
         _messageGrid.RowDefinitions[1].Height=GridLength.Auto;

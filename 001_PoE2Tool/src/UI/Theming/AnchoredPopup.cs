@@ -22,10 +22,10 @@ public static class AnchoredPopup
         // Window handlers are added only once per popup; later calls just update the placement
         // settings and reposition.
         if (Attached.TryGetValue(popup, out _)) { Reposition(popup); return; }
-        Attached.Add(popup, new());
         // A target that is not yet in a window gets no tracking of window moves, resizes or
-        // layout.
+        // layout until a later call finds its window.
         if (Window.GetWindow(target) is not {} owner) return;
+        Attached.Add(popup, new());
         Point? lastOrigin = null, lastCorner = null;
         EventHandler layout = (_, _) => {
             if (!(popup.IsOpen && popup.PlacementTarget is FrameworkElement anchor && anchor.IsVisible)) return;

@@ -188,6 +188,7 @@ public static partial class ApplicationThemeService
         if (node is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D)
             for (int index = 0; index < VisualTreeHelper.GetChildrenCount(node); index++)
                 RestoreSubtree(VisualTreeHelper.GetChild(node, index), visited);
+        if (node is FrameworkElement owner && owner.ToolTip is ToolTip toolTip) RestoreSubtree(toolTip, visited);
         foreach (object child in LogicalTreeHelper.GetChildren(node))
             if (child is DependencyObject dependency) RestoreSubtree(dependency, visited);
     }

@@ -193,7 +193,7 @@ public sealed class ClassicShell : IDisposable
         if (index is 3 or 4)
         {
             // This only toggles the drawer; selected stays on the previous panel.
-            if (expanded) HideDrawer(); else UpdateDrawer();
+            if (expanded) HideDrawer(); else { expanded = true; UpdateDrawer(); }
             if ((index == 3
                     ? entries.OfType<Button>().FirstOrDefault(x => Equals(x.Tag, "view:favorites"))
                     : window.FindName("AllSearchesNavButton") as Button) is { } action)
@@ -661,6 +661,7 @@ public sealed class ClassicShell : IDisposable
             Change(workspace, Border.PaddingProperty, new Thickness(0));
             Change((Grid)window.FindName("TopBar")!, FrameworkElement.MarginProperty, new Thickness(0));
             Change((Grid)window.FindName("TopBar")!, FrameworkElement.MinHeightProperty, 64.0);
+            Change((Grid)window.FindName("TopBar")!, FrameworkElement.HeightProperty, 64.0);
             if (((Button)window.FindName("MinimizeButton")!).Parent is StackPanel windowButtons)
                 Change(windowButtons, FrameworkElement.MarginProperty, new Thickness(0));
             Change(workspace, Border.BorderThicknessProperty, new Thickness(0));

@@ -6,10 +6,13 @@ namespace PoE2Tool.UI.Theming;
 public static class Poe2DashboardLayout
 {
     /// <summary>
-    /// Favourites uses a responsive card grid. The card width fills its viewport instead of
-    /// centring a shared maximum-width wrapper with unused space at either side.
+    /// Favourites uses a responsive card grid. The columns share the viewport width equally
+    /// instead of centring a shared maximum-width wrapper with unused space at either side.
     /// </summary>
     public static (int Columns, double CardWidth) Fit(double viewportWidth)
-        => !double.IsFinite(viewportWidth) || viewportWidth <= 0 ? (1, 0)
-            : (Math.Clamp((int)(viewportWidth / 172), 1, 7), viewportWidth);
+    {
+        if (!double.IsFinite(viewportWidth) || viewportWidth <= 0) return (1, 0);
+        int columns = Math.Clamp((int)(viewportWidth / 172), 1, 7);
+        return (columns, viewportWidth / columns);
+    }
 }

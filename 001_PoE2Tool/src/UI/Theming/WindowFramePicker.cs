@@ -119,6 +119,9 @@ internal sealed class WindowFramePicker : Button, IDisposable
         // Refreshing before toggling means the popup opens with the current palette and check
         // mark.
         Click += (_, _) => { Update(); popup.IsOpen = !popup.IsOpen; };
+        // While the popup is open, a press on this button only closes it, so Click cannot reopen it.
+        popup.Opened += (_, _) => IsHitTestVisible = false;
+        popup.Closed += (_, _) => IsHitTestVisible = true;
         PreviewKeyDown += (_, args) =>
         {
             // Escape is consumed only while the popup is open; otherwise it passes on to outer

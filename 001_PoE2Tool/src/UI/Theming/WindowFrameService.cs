@@ -425,25 +425,27 @@ public static partial class WindowFrameService
                 }
                 QueueMask(window, host);
             };
-            window.StateChanged += (_, _) =>
-            {
-                if (Hosts.TryGetValue(window, out var current) && ReferenceEquals(current, host))
-                {
-                    // Zero dimensions force the next mask update to rebuild after a state change.
-                    host.Width = host.Height = 0;
-                    Refresh(window);
-                }
-            };
-            window.DpiChanged += (_, _) =>
-            {
-                host.Width = host.Height = 0;
-                QueueMask(window, host);
-            };
             Hosts.Add(window, host);
-            // Work-area bounds are attached once per window, even when the host is rebuilt later.
+            // Work-area bounds and the state and DPI handlers are attached once per window, even
+            // when the host is rebuilt later; the handlers act on the window's live host.
             if (!BoundedWindows.TryGetValue(window, out _))
             {
                 BoundedWindows.Add(window, new());
+                window.StateChanged += (_, _) =>
+                {
+                    if (Hosts.TryGetValue(window, out var current))
+                    {
+                        // Zero dimensions force the next mask update to rebuild after a state change.
+                        current.Width = current.Height = 0;
+                        Refresh(window);
+                    }
+                };
+                window.DpiChanged += (_, _) =>
+                {
+                    if (!Hosts.TryGetValue(window, out var current)) return;
+                    current.Width = current.Height = 0;
+                    QueueMask(window, current);
+                };
                 WindowWorkAreaBounds.Attach(window,
                     () => Hosts.TryGetValue(window, out _));
             }
