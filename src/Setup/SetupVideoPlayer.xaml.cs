@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using PoE2Tool.UI.Services;
 using PoE2Tool.UI.Windows;
-using MediaSlider = System.Windows.Controls.Slider;
 
 namespace PoE2Tool.Setup;
 
@@ -257,7 +256,7 @@ public partial class SetupVideoPlayer : global::System.Windows.Controls.UserCont
         MuteButton.Content = _isMuted ? "🔇" : "🔊";
         MuteButton.ToolTip = _isMuted ? "Turn sound on" : "Mute sounds";
     }
-    private void ExitFullscreenButton_Click(object sender, RoutedEventArgs e) {
+    private void FullscreenButton_Click(object sender, RoutedEventArgs e) {
         if (_source is null) return;
         var fullscreen = new HelpVideoFullscreenWindow(_source, VideoPlayer.Position, _isPlaying, _isMuted, _volume) { Owner = Window.GetWindow(this) };
         // The inline player pauses so both players do not sound at once; the dialog's exit state
@@ -280,7 +279,7 @@ public partial class SetupVideoPlayer : global::System.Windows.Controls.UserCont
     }
     private void Window_KeyDown(object sender, KeyEventArgs e) {
         // Space inside a slider is left to the slider for keyboard stepping.
-        if (e.Key == Key.Space && e.OriginalSource is not MediaSlider) {
+        if (e.Key == Key.Space && e.OriginalSource is not Slider) {
             TogglePlayback();
             e.Handled = true;
         }

@@ -46,10 +46,10 @@ internal static class DiscordDesktopAuth
   [DllImport("user32.dll")]
   private static extern bool SetForegroundWindow(IntPtr window);
 
-  private delegate bool DiscordWindowCallback(IntPtr window, IntPtr state);
+  private delegate bool WindowCallback(IntPtr window, IntPtr state);
 
   [DllImport("user32.dll")]
-  private static extern bool EnumWindows(DiscordWindowCallback callback, IntPtr state);
+  private static extern bool EnumWindows(WindowCallback callback, IntPtr state);
 
   [DllImport("user32.dll")]
   private static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);
@@ -73,7 +73,7 @@ internal static class DiscordDesktopAuth
   private static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, uint flags);
 
   [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
-  private static extern int DiscordWindowStyle(IntPtr window, int index);
+  private static extern int GetWindowLong(IntPtr window, int index);
 
   // Prefer the Discord desktop session and fall back to the browser on desktop errors.
   // An explicit local Discord decline stays terminal unless requested; browser authorization is never parallel.
@@ -256,7 +256,7 @@ internal static class DiscordDesktopAuth
       if (GetForegroundWindow() != window)
       {
         // Reads GWL_EXSTYLE (-20) and tests WS_EX_TOPMOST (0x8).
-        bool alreadyTopMost = (DiscordWindowStyle(window, -20) & 0x00000008) != 0;
+        bool alreadyTopMost = (GetWindowLong(window, -20) & 0x00000008) != 0;
         // HWND_TOPMOST (-1) with SWP_NOSIZE|SWP_NOMOVE (0x3) and SWP_SHOWWINDOW (0x40) raises the
         // window without moving or resizing it.
         SetWindowPos(window, new(-1), 0, 0, 0, 0, 0x0003 | 0x0040);

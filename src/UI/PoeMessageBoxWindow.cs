@@ -108,40 +108,40 @@ public sealed class PoeMessageBoxWindow : Window
             Grid.SetRow(plain,1);grid.Children.Add(plain);
         } else if(isExit){
             // Exit prompt description wrapped in a glowing copper snake-chase border.
-            var snakeText=new ExitMessageSnake();
+            var exitSnake=new ExitMessageSnake();
             text.MinHeight=24;
             ApplicationThemeService.SetPreserveAppearance(text,true);
             var messageBorder=new Border{Child=text,MinHeight=42,Padding=new Thickness(12),BorderBrush=Brush("#998F6C32"),BorderThickness=new Thickness(1)};
             ApplicationThemeService.SetPreserveAppearance(messageBorder,true);
             var messageFrame=new Grid{};
             messageFrame.Children.Add(messageBorder);
-            snakeText.snake=new Rectangle{Stroke=Brush("#FFF0D28A"),StrokeThickness=1.2,IsHitTestVisible=false,Margin=new Thickness(1)};
-            snakeText.glow=new System.Windows.Media.Effects.DropShadowEffect
+            exitSnake.snake=new Rectangle{Stroke=Brush("#FFF0D28A"),StrokeThickness=1.2,IsHitTestVisible=false,Margin=new Thickness(1)};
+            exitSnake.glow=new System.Windows.Media.Effects.DropShadowEffect
             {
                 Color=System.Windows.Media.Color.FromRgb(240,210,138),
                 BlurRadius=12,ShadowDepth=0,Opacity=0.3
             };
-            snakeText.snake.Effect=snakeText.glow;
-            ApplicationThemeService.SetPreserveAppearance(snakeText.snake,true);
-            messageFrame.Children.Add(snakeText.snake);
+            exitSnake.snake.Effect=exitSnake.glow;
+            ApplicationThemeService.SetPreserveAppearance(exitSnake.snake,true);
+            messageFrame.Children.Add(exitSnake.snake);
             // Perimeter is measured in stroke-thickness units because dash lengths scale with
             // StrokeThickness; e.g. a 300x60 rectangle at 1.2 gives 2*(360)/1.2 = 600, so the lit
             // segment is 96 and the gap 504. Skips when not yet measured (zero size) or when the
             // system disables client-area animation.
-            void updateDash(){var perimeter=2*(snakeText.snake.ActualWidth+snakeText.snake.ActualHeight)/snakeText.snake.StrokeThickness;if(perimeter<=0||!SystemParameters.ClientAreaAnimation)return;snakeText.snake.StrokeDashArray=new DoubleCollection{perimeter*0.16,perimeter*0.84};
+            void updateDash(){var perimeter=2*(exitSnake.snake.ActualWidth+exitSnake.snake.ActualHeight)/exitSnake.snake.StrokeThickness;if(perimeter<=0||!SystemParameters.ClientAreaAnimation)return;exitSnake.snake.StrokeDashArray=new DoubleCollection{perimeter*0.16,perimeter*0.84};
                 // Offsetting by exactly one perimeter per cycle makes the loop seamless;
                 // restarting on every size change replaces the old animation so the dash length
                 // matches the new size.
-                snakeText.snake.BeginAnimation(Shape.StrokeDashOffsetProperty,new System.Windows.Media.Animation.DoubleAnimation(0,-perimeter,TimeSpan.FromSeconds(10))
+                exitSnake.snake.BeginAnimation(Shape.StrokeDashOffsetProperty,new System.Windows.Media.Animation.DoubleAnimation(0,-perimeter,TimeSpan.FromSeconds(10))
                 {RepeatBehavior=System.Windows.Media.Animation.RepeatBehavior.Forever});
-                snakeText.glow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty,new System.Windows.Media.Animation.DoubleAnimation(0.25,0.85,TimeSpan.FromSeconds(2.2))
+                exitSnake.glow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty,new System.Windows.Media.Animation.DoubleAnimation(0.25,0.85,TimeSpan.FromSeconds(2.2))
                 {AutoReverse=true,RepeatBehavior=System.Windows.Media.Animation.RepeatBehavior.Forever});}
-            snakeText.snake.Loaded+=(_,__)=>updateDash();snakeText.snake.SizeChanged+=(_,__)=>updateDash();
+            exitSnake.snake.Loaded+=(_,__)=>updateDash();exitSnake.snake.SizeChanged+=(_,__)=>updateDash();
             // Animations are cleared on unload so the forever-repeating clocks do not keep running
             // once the frame leaves the tree.
-            snakeText.snake.Unloaded+=(_,__)=>{
-                snakeText.snake.BeginAnimation(Shape.StrokeDashOffsetProperty,null);
-                snakeText.glow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty,null);
+            exitSnake.snake.Unloaded+=(_,__)=>{
+                exitSnake.snake.BeginAnimation(Shape.StrokeDashOffsetProperty,null);
+                exitSnake.glow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty,null);
             };
             Grid.SetRow(messageFrame,1);grid.Children.Add(messageFrame);
         } else {Grid.SetRow(text,1);grid.Children.Add(text);}
@@ -242,8 +242,8 @@ public sealed class PoeMessageBoxWindow : Window
     private static void ApplyConfirmationPalette(Button button,ApplicationTheme theme)
     {
         bool classic=theme==ApplicationTheme.Classic;
-        var preset=AppearancePresets.Palette;
-        var copper=classic?preset.Item1:Color.FromRgb(201,154,69);
+        var palette=AppearancePresets.Palette;
+        var copper=classic?palette.accent:Color.FromRgb(201,154,69);
         // Moves each channel a quarter of the way to white; e.g. 201 becomes 201+54/4 = 214 with
         // integer division.
         var copperBright=Color.FromRgb((byte)(copper.R+(255-copper.R)/4),(byte)(copper.G+(255-copper.G)/4),(byte)(copper.B+(255-copper.B)/4));
@@ -254,7 +254,7 @@ public sealed class PoeMessageBoxWindow : Window
             return;
         }
         button.Foreground=new SolidColorBrush(copperBright);
-        var bg=classic?preset.Item4:Color.FromRgb(53,39,26);
+        var bg=classic?palette.border:Color.FromRgb(53,39,26);
         // Hover is a 3:1 blend of background and copper; e.g. red (3*53+201)/4 = 90.
         var bgHover=Color.FromRgb((byte)((3*bg.R+copper.R)/4),(byte)((3*bg.G+copper.G)/4),(byte)((3*bg.B+copper.B)/4));
         PoeMessageBox.ApplyAppButtonTemplate(button,bg,bgHover,bg,copper,copperBright,true);

@@ -28,10 +28,10 @@ public static class SliderDragBehavior
         var thumbWidth = track.Thumb?.ActualWidth ?? 0;
         // The thumb's centre can travel only the track width minus the thumb width; the floor of 1
         // avoids dividing by zero before layout.
-        var trackWidth = Math.Max(1, track.ActualWidth - thumbWidth);
+        var travel = Math.Max(1, track.ActualWidth - thumbWidth);
         // Example: track 210, thumb 10, click at X 105 gives (105 - 5) / 200 = 0.5, so the value
         // lands at the midpoint.
-        var ratio = Math.Clamp((e.GetPosition(track).X - thumbWidth / 2) / trackWidth, 0, 1);
+        var ratio = Math.Clamp((e.GetPosition(track).X - thumbWidth / 2) / travel, 0, 1);
         if (slider.IsDirectionReversed) ratio = 1 - ratio;
         var value = slider.Minimum + ratio * (slider.Maximum - slider.Minimum);
         if (slider.IsSnapToTickEnabled && slider.TickFrequency > 0) value = slider.Minimum + Math.Round((value - slider.Minimum) / slider.TickFrequency) * slider.TickFrequency;

@@ -307,7 +307,7 @@ public static partial class ApplicationThemeService
             }
             loadHooksInstalled = true;
         }
-        else if (Current == default(ApplicationTheme) && loadHooksInstalled)
+        else if (Current == ApplicationTheme.Legacy && loadHooksInstalled)
         {
             foreach ((Type type, (bool had, object? value)) in originalStyles) if (had) resources[type] = value!; else resources.Remove(type);
             originalStyles.Clear();
@@ -326,7 +326,7 @@ public static partial class ApplicationThemeService
         var state = States.GetOrCreateValue(element);
         // Only the first override per property is recorded, so Original always holds the pre-theme
         // value, never an earlier override.
-        if (state.Values.Any(value => value.Property == property)) return;
+        if (state.Values.Any(entry => entry.Property == property)) return;
         if (!state.Tracked) { Tracked.Add(new(element)); state.Tracked = true; }
         // WasLocal is read before the write because SetCurrentValue changes what the property
         // reports.

@@ -51,38 +51,38 @@ public sealed class ClassicShell : IDisposable
         DependencyProperty.RegisterAttached("IsClassic", typeof(bool), typeof(ClassicShell),
             new PropertyMetadata(false));
 
-    public static bool GetIsClassic(DependencyObject value) => (bool)value.GetValue(IsClassicProperty);
+    public static bool GetIsClassic(DependencyObject element) => (bool)element.GetValue(IsClassicProperty);
 
-    public static void SetIsClassic(DependencyObject value, bool active) =>
-        value.SetValue(IsClassicProperty, active);
+    public static void SetIsClassic(DependencyObject element, bool value) =>
+        element.SetValue(IsClassicProperty, value);
 
     public static readonly DependencyProperty LabelProperty =
         DependencyProperty.RegisterAttached("Label", typeof(string), typeof(ClassicShell),
             new PropertyMetadata(""));
 
-    public static string GetLabel(DependencyObject value) => (string)value.GetValue(LabelProperty);
+    public static string GetLabel(DependencyObject element) => (string)element.GetValue(LabelProperty);
 
-    public static void SetLabel(DependencyObject value, string text) => value.SetValue(LabelProperty, text);
+    public static void SetLabel(DependencyObject element, string value) => element.SetValue(LabelProperty, value);
 
     public static readonly DependencyProperty SearchPendingProperty =
         DependencyProperty.RegisterAttached("SearchPending", typeof(bool), typeof(ClassicShell),
             new PropertyMetadata(false));
 
-    public static bool GetSearchPending(DependencyObject value) =>
-        (bool)value.GetValue(SearchPendingProperty);
+    public static bool GetSearchPending(DependencyObject element) =>
+        (bool)element.GetValue(SearchPendingProperty);
 
-    public static void SetSearchPending(DependencyObject value, bool pending) =>
-        value.SetValue(SearchPendingProperty, pending);
+    public static void SetSearchPending(DependencyObject element, bool value) =>
+        element.SetValue(SearchPendingProperty, value);
 
     // The current utility and setting controls use one stroked glyph family at rail scale.
     public static readonly DependencyProperty RailGlyphProperty =
         DependencyProperty.RegisterAttached("RailGlyph", typeof(string), typeof(ClassicShell),
             new PropertyMetadata(""));
 
-    public static string GetRailGlyph(DependencyObject value) => (string)value.GetValue(RailGlyphProperty);
+    public static string GetRailGlyph(DependencyObject element) => (string)element.GetValue(RailGlyphProperty);
 
-    public static void SetRailGlyph(DependencyObject value, string text) =>
-        value.SetValue(RailGlyphProperty, text);
+    public static void SetRailGlyph(DependencyObject element, string value) =>
+        element.SetValue(RailGlyphProperty, value);
 
     public static readonly DependencyProperty SizingIconProperty =
         DependencyProperty.RegisterAttached("SizingIcon", typeof(bool), typeof(ClassicShell),
@@ -97,11 +97,11 @@ public sealed class ClassicShell : IDisposable
     public static readonly DependencyProperty NavigationIconProperty =
         DependencyProperty.RegisterAttached("NavigationIcon", typeof(ImageSource), typeof(ClassicShell));
 
-    public static ImageSource? GetNavigationIcon(DependencyObject value) =>
-        (ImageSource?)value.GetValue(NavigationIconProperty);
+    public static ImageSource? GetNavigationIcon(DependencyObject element) =>
+        (ImageSource?)element.GetValue(NavigationIconProperty);
 
-    public static void SetNavigationIcon(DependencyObject value, ImageSource? icon) =>
-        value.SetValue(NavigationIconProperty, icon);
+    public static void SetNavigationIcon(DependencyObject element, ImageSource? value) =>
+        element.SetValue(NavigationIconProperty, value);
 
     // The width verifier reads names and order without access to the live shell's private controls.
     internal IReadOnlyList<Button> CategoryButtons => categories;
@@ -187,7 +187,7 @@ public sealed class ClassicShell : IDisposable
         if (!railAttached || index < 0 || index >= categories.Count) return;
         // Classic hides the search box, so a hidden filter would still narrow keyboard results.
         // A category's own action must not be pre-empted by a blank-query reopen.
-        if (window.FindName("SearchBox") is TextBox search && search.Text.Length > 0) search.Clear();
+        if (window.FindName("SearchBox") is TextBox searchBox && searchBox.Text.Length > 0) searchBox.Clear();
         // Indices 3 and 4 act like buttons, not panels: they toggle the drawer and fire the
         // favorites or all-searches action. The selection never points at them.
         if (index is 3 or 4)
@@ -219,7 +219,7 @@ public sealed class ClassicShell : IDisposable
         if (opening) RevealDrawer(); else StopDrawerAnimation();
     }
 
-    // Deterministic onboarding demonstration, then the student's previous state returns.
+    // Deterministic onboarding demonstration, then the user's previous state returns.
     internal Action PreviewTourCategory(int index)
     {
         // Snapshot state before the preview so the returned action restores it. This only works if
@@ -302,8 +302,8 @@ public sealed class ClassicShell : IDisposable
         foreach (var entry in entries)
             entry.Visibility = expanded && groups[entry] == selected &&
                 entry is not Separator &&
-                !(entry is Button preview && preview.Tag as string is { } preferenceAction &&
-                  preferenceAction == "view:favorites") &&
+                !(entry is Button button && button.Tag as string is { } tag &&
+                  tag == "view:favorites") &&
                 showPersonalItem(entry)
                 ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -404,10 +404,10 @@ public sealed class ClassicShell : IDisposable
         double layout = count + 8 + (active ? 54 + 36 * drawerIcon : 50 + 23 * drawerIcon);
         // The widest three-line entry label is measured once at size 12, then scaled by the label
         // factor. The cache is cleared on theme change.
-        double logoFloor = minimumDrawerLabelWidth ?? (minimumDrawerLabelWidth = entries
+        double unscaledLabelFloor = minimumDrawerLabelWidth ?? (minimumDrawerLabelWidth = entries
             .OfType<Button>().Select(button => ThreeLineLabelWidth(GetLabel(button)))
             .DefaultIfEmpty(0).Max()) ?? 0;
-        double labelFloor = logoFloor * labels;
+        double labelFloor = unscaledLabelFloor * labels;
         // The drawer minimum is rounded up and kept within 120 to 420, so it never exceeds the
         // drawer's upper limit.
         MinimumDrawerWidth = Math.Clamp(Math.Ceiling(labelFloor + layout + 4), 120, 420);
@@ -585,11 +585,11 @@ public sealed class ClassicShell : IDisposable
                 ("DashboardModeButton", "\uE790"),
                 ("ApplicationStyleButton", "\uE737")
             })
-                if (window.FindName(name) is Button legacy)
+                if (window.FindName(name) is Button toolbarButton)
                 {
-                    Change(legacy, RailGlyphProperty, glyph);
-                    Change(legacy, Control.ForegroundProperty, Brushes.White);
-                    Change(legacy, ContentControl.ContentTemplateProperty,
+                    Change(toolbarButton, RailGlyphProperty, glyph);
+                    Change(toolbarButton, Control.ForegroundProperty, Brushes.White);
+                    Change(toolbarButton, ContentControl.ContentTemplateProperty,
                         window.FindResource("ClassicTopNavigationContent"));
                 }
         }
@@ -777,8 +777,8 @@ public sealed class ClassicShell : IDisposable
         if (animateContent) StopContentAnimation();
         if (!expanded) StopDrawerAnimation();
         sidebar.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
-        if (window.FindName("CollapsedSidebarPremiumButton") is Button classicHabit)
-            classicHabit.Visibility = expanded ? Visibility.Collapsed : Visibility.Visible;
+        if (window.FindName("CollapsedSidebarPremiumButton") is Button collapsedPremium)
+            collapsedPremium.Visibility = expanded ? Visibility.Collapsed : Visibility.Visible;
         // The whole tool area occupies column 0; the drawer owns column 1 while open.
         shell.ColumnDefinitions[0].Width = new(expanded ? DrawerWidth + RailWidth : RailWidth);
         for (int i = 0; i < categories.Count; i++)

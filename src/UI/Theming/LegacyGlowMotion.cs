@@ -153,8 +153,8 @@ public static class LegacyGlowMotion
             // A null argument keeps the last known preference instead of re-reading it.
             if (enabled is { } v) animations = v;
             var current = owner.Effect as DropShadowEffect;
-            var next = (GetFromOpacity(owner), GetToOpacity(owner), GetDurationMilliseconds(owner),
-                GetFromBlur(owner), GetToBlur(owner));
+            var next = (From: GetFromOpacity(owner), To: GetToOpacity(owner), Duration: GetDurationMilliseconds(owner),
+                FromBlur: GetFromBlur(owner), ToBlur: GetToBlur(owner));
             bool show = observing && GetIsEnabled(owner) &&
                 ApplicationThemeService.Current == ApplicationTheme.Legacy &&
                 animations && owner.IsVisible && owner.IsEnabled &&
@@ -178,13 +178,13 @@ public static class LegacyGlowMotion
             {
                 FillBehavior = FillBehavior.Stop
             };
-            storyboard.Children.Add(Animation(next.Item1, next.Item2, next.Item3));
+            storyboard.Children.Add(Animation(next.From, next.To, next.Duration));
             // Blur is only animated when both bounds are given; one NaN bound disables it.
-            if (!double.IsNaN(next.Item4) && !double.IsNaN(next.Item5))
-                storyboard.Children.Add(Animation(next.Item4, next.Item5, next.Item3));
+            if (!double.IsNaN(next.FromBlur) && !double.IsNaN(next.ToBlur))
+                storyboard.Children.Add(Animation(next.FromBlur, next.ToBlur, next.Duration));
             // One clock group drives opacity and blur in step; child order matches the additions
             // above.
-            var group = (ClockGroup)storyboard.CreateClock();
+            var group = storyboard.CreateClock();
             clock = group;
             current.ApplyAnimationClock(DropShadowEffect.OpacityProperty, (AnimationClock)group.Children[0]);
             if (group.Children.Count > 1)

@@ -97,8 +97,8 @@ public static class MultiToolArtwork
         _=>(Color)ColorConverter.ConvertFromString("#BBCBE2")};
     public static Grid Card(string title,string? identity=null,bool? branded=null)
     {
-        var useClassic=branded??AppearancePresets.Current!=AppearancePreset.MultiTool;
-        var color=Accent(title,identity,useClassic);
+        var useBranded=branded??AppearancePresets.Current!=AppearancePreset.MultiTool;
+        var color=Accent(title,identity,useBranded);
         // Not hit-testable, so mouse input reaches the enclosing button.
         var root=new Grid{Name="MultiToolStyleCard",ClipToBounds=true,IsHitTestVisible=false,Background=Brushes.Transparent};
         ApplicationThemeService.SetPreserveAppearance(root,true);
@@ -106,14 +106,14 @@ public static class MultiToolArtwork
         root.Children.Add(aura);
         var glow=new System.Windows.Media.Effects.DropShadowEffect{Color=color,ShadowDepth=0,BlurRadius=16,Opacity=0};
         var transform=new ScaleTransform(1,1);
-        var emblem=new Image{Name="MultiToolEmblem",Source=Icon(title,identity,useClassic),Stretch=Stretch.Uniform,
-            Margin=useClassic && title.Equals("Classes",StringComparison.OrdinalIgnoreCase)?new Thickness(6,2,6,44):new Thickness(14,9,14,49),
+        var emblem=new Image{Name="MultiToolEmblem",Source=Icon(title,identity,useBranded),Stretch=Stretch.Uniform,
+            Margin=useBranded && title.Equals("Classes",StringComparison.OrdinalIgnoreCase)?new Thickness(6,2,6,44):new Thickness(14,9,14,49),
             RenderTransform=transform,RenderTransformOrigin=new Point(.5,.5),Effect=glow};
         RenderOptions.SetBitmapScalingMode(emblem,BitmapScalingMode.HighQuality);
         ApplicationThemeService.SetPreserveAppearance(emblem,true);
         root.Children.Add(WorkspaceTextScale.FitArtwork(emblem));
         root.Children.Add(new Border{Height=1,VerticalAlignment=VerticalAlignment.Bottom,Background=new SolidColorBrush(color),Opacity=.55});
-        var label=new TextBlock{Text=title,Foreground=new SolidColorBrush(useClassic?Color.FromRgb(240,227,202):Color.FromRgb(232,238,248)),
+        var label=new TextBlock{Text=title,Foreground=new SolidColorBrush(useBranded?Color.FromRgb(240,227,202):Color.FromRgb(232,238,248)),
             FontFamily=new FontFamily("Segoe UI"),FontSize=14,FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap,
             TextAlignment=TextAlignment.Center,VerticalAlignment=VerticalAlignment.Bottom,Margin=new Thickness(12,8,12,12)};
         ApplicationThemeService.SetPreserveAppearance(label,true);

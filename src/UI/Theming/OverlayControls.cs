@@ -45,7 +45,7 @@ public static class OverlayControls
         box.SetResourceReference(Control.ForegroundProperty, ApplicationThemeService.Register("Foreground", "#FFE8D8B0"));
         var panel = new FrameworkElementFactory(typeof(StackPanel)); panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
         // Named so the hover trigger setter can target this border by "Box".
-        var markFactory = new FrameworkElementFactory(typeof(Border)); markFactory.Name = "Box"; var mark = markFactory;
+        var mark = new FrameworkElementFactory(typeof(Border)); mark.Name = "Box";
         mark.SetValue(Border.WidthProperty, 20d); mark.SetValue(Border.HeightProperty, 20d); mark.SetValue(Border.BorderThicknessProperty, new Thickness(1.5));
         mark.SetResourceReference(Border.BorderBrushProperty, ApplicationThemeService.Register("Border", "#FFAA833F"));
         mark.SetResourceReference(Border.BackgroundProperty, ApplicationThemeService.Register("Background", "#FF17120C"));

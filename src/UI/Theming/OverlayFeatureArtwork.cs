@@ -67,8 +67,8 @@ public static class OverlayFeatureArtwork
             // A zero-width pen in the fill colour keeps the shared outline off this quarter
             // segment.
             Path("M65,40 C86,41 99,57 99,75 L65,75 Z", Brush("#6F252D"), new Pen(Brush("#6F252D"), 0));
-            foreach (var wing in new[] { "M64,43 L64,49", "M90,75 L96,75", "M64,101 L64,107", "M32,75 L38,75" })
-                Stroke(wing, gold);
+            foreach (var tick in new[] { "M64,43 L64,49", "M90,75 L96,75", "M64,101 L64,107", "M32,75 L38,75" })
+                Stroke(tick, gold);
             Stroke("M64,75 L80,54", paleGold, 5);
             Stroke("M64,75 L50,65", gold, 4);
             Dot(64, 75, 4, red, new Pen(paleGold, 1));

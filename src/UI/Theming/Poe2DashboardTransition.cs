@@ -37,16 +37,16 @@ public static class Poe2DashboardTransition
             Canvas.SetTop(ring, center.Y - 33);
             canvas.Children.Add(ring);
             // Each ring is 90 ms later than the one before: 580, 670 and 760 ms.
-            var delay = TimeSpan.FromMilliseconds(580 + order * 90);
+            var duration = TimeSpan.FromMilliseconds(580 + order * 90);
             // The third argument is the duration, not a start delay; end scales are 1.5, 1.85 and
             // 2.2, so later rings spread wider and more slowly.
-            var animation = new DoubleAnimation(.15, 1.5 + order * .35, delay)
+            var animation = new DoubleAnimation(.15, 1.5 + order * .35, duration)
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
             scale.BeginAnimation(ScaleTransform.ScaleXProperty, animation);
             scale.BeginAnimation(ScaleTransform.ScaleYProperty, animation);
-            var fade = new DoubleAnimation(.9, 0, delay);
+            var fade = new DoubleAnimation(.9, 0, duration);
             // The fade has the same duration as the growth, so the ring is only removed after it
             // has finished growing.
             fade.Completed += (_, _) => canvas.Children.Remove(ring);

@@ -55,12 +55,11 @@ public static class ResponsiveWorkspace
             // The user scale only reaches the text; the layout transform uses density alone.
             text.Apply(GetUserScale(window), false);
             var density = Density(WindowViewport.WorkArea(window).Size);
-            var effective = density;
             // The 0.001 tolerance avoids resetting the transform and minimums when nothing has
             // really changed.
-            if (Math.Abs(scale.ScaleX - effective) >= .001)
+            if (Math.Abs(scale.ScaleX - density) >= .001)
             {
-                scale.ScaleX = scale.ScaleY = effective;
+                scale.ScaleX = scale.ScaleY = density;
                 window.SetCurrentValue(FrameworkElement.MinWidthProperty,
                                        baseMinWidth * density);
                 window.SetCurrentValue(FrameworkElement.MinHeightProperty,

@@ -38,19 +38,19 @@ internal static class SiteSurface
                                   null, bounds);
             // The alpha is 76 in the multi-tool variant and 68 otherwise; the glow is centred near
             // the top-left corner.
-            var teal = new RadialGradientBrush(
+            var topLeftGlow = new RadialGradientBrush(
                 Color.FromArgb(multiTool ? (byte)76 : (byte)68, 164, 112, 32), Colors.Transparent)
             { Center = new Point(.15, .15), GradientOrigin = new Point(.15, .15),
               RadiusX = .45, RadiusY = .65 };
             // The bottom-right glow uses a different colour and alpha in each variant.
-            var gold = new RadialGradientBrush(
+            var bottomRightGlow = new RadialGradientBrush(
                 multiTool ? Color.FromArgb(28, 157, 111, 41)
                           : Color.FromArgb(52, 41, 99, 174), Colors.Transparent)
             { Center = new Point(.94, .94), GradientOrigin = new Point(.94, .94),
               RadiusX = .54, RadiusY = .65 };
             // Drawn over the base fill, so the glows blend onto the near-black colour.
-            context.DrawRectangle(teal, null, bounds);
-            context.DrawRectangle(gold, null, bounds);
+            context.DrawRectangle(topLeftGlow, null, bounds);
+            context.DrawRectangle(bottomRightGlow, null, bounds);
         }
         var brush = new DrawingBrush(group) { Stretch = Stretch.Fill };
         // Frozen so the shared static brush can be used from any thread and cannot be changed.

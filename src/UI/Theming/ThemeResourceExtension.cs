@@ -39,8 +39,7 @@ public sealed class ThemeResourceExtension : DynamicResourceExtension
     /// </summary>
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-        string key = ApplicationThemeService.Register(Role, Legacy);
-        ResourceKey = key;
+        ResourceKey = ApplicationThemeService.Register(Role, Legacy);
         // Setters keep the extension itself so the resource reference is resolved
         // when the style is applied.
         if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget target &&

@@ -122,8 +122,7 @@ public static class ToolWindowChrome
             return;
         }
 
-        var content = Window.GetWindow(button)?.Content;
-        if (content is not FrameworkElement surface)
+        if (Window.GetWindow(button)?.Content is not FrameworkElement surface)
         {
             return;
         }

@@ -86,10 +86,10 @@ public static class ToolWindowNavigation
             return;
         }
 
-        var ownerType = window.GetType();
-        var standaloneOverlay = ownerType.Namespace?.StartsWith("PoE2Tool.UI") != true ||
+        var windowType = window.GetType();
+        var standaloneOverlay = windowType.Namespace?.StartsWith("PoE2Tool.UI") != true ||
             GetIsStandaloneOverlay(window) ||
-            ownerType.Name is "PoeMessageBoxWindow" or "HotkeyCaptureWindow" or "KeyboardLayoutOverlayWindow" or "LootFilterOverlayWindow" or "WhiteboardOverlayWindow";
+            windowType.Name is "PoeMessageBoxWindow" or "HotkeyCaptureWindow" or "KeyboardLayoutOverlayWindow" or "LootFilterOverlayWindow" or "WhiteboardOverlayWindow";
         if (standaloneOverlay)
         {
             return;

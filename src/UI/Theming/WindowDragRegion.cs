@@ -44,7 +44,7 @@ public static partial class WindowDragRegion
     {
         foreach (var name in new[] { "MinimizeButton", "MaximizeButton", "CloseButton" })
         {
-            if ((window.FindName(name) as Button) is { } button &&
+            if (window.FindName(name) is Button button &&
                 button.IsVisible && button.IsEnabled)
             {
                 var localPoint = window.TranslatePoint(point, button);

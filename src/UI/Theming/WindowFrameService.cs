@@ -370,18 +370,18 @@ public static partial class WindowFrameService
                 Child = surface,
                 ClipToBounds = true
             };
-            var original3dBackdrop = window.Background;
+            var originalBackdrop = window.Background;
             // A transparent window background may come from an earlier suspension. The saved brush
             // is reused only if the theme is unchanged since it was saved.
-            if (original3dBackdrop is SolidColorBrush { Color.A: 0 } &&
+            if (originalBackdrop is SolidColorBrush { Color.A: 0 } &&
                 SuspendedBackdrops.TryGetValue(window, out var suspendedBackdrop) &&
                 suspendedBackdrop.Theme == ApplicationThemeService.Current)
             {
-                original3dBackdrop = suspendedBackdrop.Brush;
+                originalBackdrop = suspendedBackdrop.Brush;
             }
             // A suspended backdrop is consumed by the first re-wrap, whether or not it was used.
             SuspendedBackdrops.Remove(window);
-            host = new(original, decorator, surface, original3dBackdrop)
+            host = new(original, decorator, surface, originalBackdrop)
             {
                 AppliedBackground = window.Background
             };
@@ -864,9 +864,8 @@ public static partial class WindowFrameService
             FrameworkElement item = candidate;
             if (candidate.Parent is Panel panel)
             {
-                var subordinate = ToolWindowChrome.GetIsCaptionGroup(panel) ||
-                    panel.Children.OfType<Button>().Any(b => b.Name is "MinimizeButton" or "MaximizeButton");
-                if (subordinate)
+                if (ToolWindowChrome.GetIsCaptionGroup(panel) ||
+                    panel.Children.OfType<Button>().Any(b => b.Name is "MinimizeButton" or "MaximizeButton"))
                 {
                     item = panel;
                 }

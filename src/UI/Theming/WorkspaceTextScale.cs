@@ -140,26 +140,25 @@ internal sealed class WorkspaceTextScale
 
     private void ApplyElement(DependencyObject element)
     {
-        var icons = (bool)element.GetValue(IconScopeProperty);
+        var iconScope = (bool)element.GetValue(IconScopeProperty);
         var section = (SectionScale?)element.GetValue(SectionFactorProperty);
         // Sidebar icons grow at a quarter of the text rate.
-        var global = icons ? IconScale(scale) : 1;
+        var global = iconScope ? IconScale(scale) : 1;
         var factor = global * (section?.Icons ?? 1);
         var legacyIcon = ClassicShell.GetSizingIcon(element);
         var media = (GuideMedia)element.GetValue(GuideMediaProperty);
         // Media explicitly marked on this element takes its own guide factor; elements inheriting
         // the mark are skipped by the icon branches below.
-        if (section?.Guide is { } guide && element is FrameworkElement binding && binding.ReadLocalValue(GuideMediaProperty) is GuideMedia local && local != GuideMedia.None) { ApplyTransform(binding, local == GuideMedia.Screenshot ? guide.Screenshots : guide.Video); }
+        if (section?.Guide is { } guide && element is FrameworkElement marked && marked.ReadLocalValue(GuideMediaProperty) is GuideMedia local && local != GuideMedia.None) { ApplyTransform(marked, local == GuideMedia.Screenshot ? guide.Screenshots : guide.Video); }
         else if (media == GuideMedia.None && element is ArtworkHost artwork) { artwork.Magnification.ScaleY = artwork.Magnification.ScaleX = factor; }
-        else if (media == GuideMedia.None && (icons || section is not null) && element is FrameworkElement peer && element is not TextBlock && (legacyIcon || element is Path { Width: > 0, Height: > 0 } || element is Image && VisualTreeHelper.GetParent(peer) is not ArtworkHost)) ApplyTransform(peer, factor);
+        else if (media == GuideMedia.None && (iconScope || section is not null) && element is FrameworkElement peer && element is not TextBlock && (legacyIcon || element is Path { Width: > 0, Height: > 0 } || element is Image && VisualTreeHelper.GetParent(peer) is not ArtworkHost)) ApplyTransform(peer, factor);
         if (element is not Control and not TextBlock and not TextElement) return;
-        var fontSize = Control.FontSizeProperty;
         var font = (((element.GetValue(Control.FontFamilyProperty) as FontFamily)?.Source) ?? "");
         // Symbol fonts are icons, so they follow the icon factor instead of the text factor.
         var symbol = legacyIcon || font.Contains("MDL2", StringComparison.OrdinalIgnoreCase) || font.Contains("Fluent Icons", StringComparison.OrdinalIgnoreCase);
-        if (!symbol && icons && element is TextBlock { Text: "?" or "×" or "♛" }) symbol = true;
+        if (!symbol && iconScope && element is TextBlock { Text: "?" or "×" or "♛" }) symbol = true;
         var fontFactor = symbol ? factor : scale * (section?.Text ?? 1);
-        ApplyMetric(element, fontSize, fonts, fontFactor);
+        ApplyMetric(element, Control.FontSizeProperty, fonts, fontFactor);
         // Heights of 1 or below are raised to 1, so section scaling never shrinks these controls;
         // ControlHeight overrides the larger of Text and Icons.
         if (section is not null && media == GuideMedia.None && element is ButtonBase or TextBox or ComboBox) ApplyMetric(element, FrameworkElement.HeightProperty, controlHeights, Math.Max(1, section.ControlHeight ?? Math.Max(section.Text, section.Icons)));
