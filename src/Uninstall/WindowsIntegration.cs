@@ -57,7 +57,7 @@ internal static class WindowsIntegration
     internal static bool BelongsTo(string command, string root)
     {
         command = command.Trim();
-        foreach (var executable in new[] { "MultiTool.exe", "PoE2MultiTool.Uninstall.exe" })
+        foreach (var executable in new[] { "MultiTool.exe", UninstallInventory.ExecutableName })
         {
             var path = Path.Combine(root, executable);
             foreach (var prefix in new[] { path, "\"" + path + "\"" })
